@@ -181,12 +181,12 @@ namespace CANLibrary
         static public void CANReadThreadFunc()
         {
             // We use the auto reset event object to receive the PCAN_RECEIVE_EVENT event
-            uint iBuffer = Convert.ToUInt32(m_ReceiveEvent.SafeWaitHandle.DangerousGetHandle().ToInt32());
+            UInt64 iBuffer = Convert.ToUInt64(m_ReceiveEvent.SafeWaitHandle.DangerousGetHandle().ToInt64());
 
             // We set the Receive Event associated with the configured PCAN interface
             // by calling the appropriate CAN Basic API function
             //
-            TPCANStatus stsResult = PCANBasic.SetValue(CANSettings.Default.PCANInterface, TPCANParameter.PCAN_RECEIVE_EVENT, ref iBuffer, sizeof(UInt32));
+            TPCANStatus stsResult = PCANBasic.SetValue(CANSettings.Default.PCANInterface, TPCANParameter.PCAN_RECEIVE_EVENT, ref iBuffer, sizeof(UInt64));
             if (stsResult != TPCANStatus.PCAN_ERROR_OK)
             {
                 MessageBox.Show(stsResult.ToString(), "Error!", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -474,6 +474,7 @@ namespace CANLibrary
                 }
                 else if (DataInType == "UInt32" || DataInType == "Int32")
                 {
+                    DataIn = (uint)Convert.ToInt64(DataIn); //A boxed Int32 can't be unboxed as uint
                     DataOut[0] = (byte)((uint)DataIn & 0xFF);
                     DataOut[1] = (byte)(((uint)DataIn & 0xFF00) >> 8);
                     DataOut[2] = (byte)(((uint)DataIn & 0xFF0000) >> 16);
@@ -750,7 +751,7 @@ namespace CANLibrary
 
         static public void CreateNewArray()
         {
-            if (SensorType.SoftwareNumber == "Version 4.B" && SensorType.ProductType != "Unknown Product") //Starts from version 4.B
+            if (SensorType.SoftwareNumber == "Version 4.B" && SensorType.ProductType != "Unknown Product" && !SensorType.ProductType.Contains("Safety")) //Starts from version 4.B
             {
                 if (SensorType.ProductType == "Inclination 1-axis 360°") //1-axis 360*
                 {
@@ -771,7 +772,7 @@ namespace CANLibrary
                     Array.Copy(CANArray.CAN90Array, 0, CANArray.SensorRegister, CANArray.CANBaseArrayV5.Length, CANArray.CAN90Array.Length);
                 }
             }
-            else if (SensorType.SoftwareNumber.Contains("Version 5.") && SensorType.ProductType != "Unknown Product") //Newest software
+            else if (SensorType.SoftwareNumber.Contains("Version 5.") && SensorType.ProductType != "Unknown Product" && !SensorType.ProductType.Contains("Safety")) //Newest software
             {
                 if (SensorType.ProductType == "Inclination 1-axis 360°") //1-axis 360*
                 {

@@ -1,0 +1,227 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using CANLibrary;
+using Xunit;
+using Xunit.Abstractions;
+using Xunit.Sdk;
+
+namespace CANLibrary.Tests
+{
+    /// <summary>
+    /// Opens the channel once for the run and finds the one sensor node (1) on the stand-in bus
+    /// </summary>
+    public class BusFixture
+    {
+        public BusFixture()
+        {
+            CANCommunication.Initialize();
+            CANCommunication.GetIDNodes();
+        }
+    }
+
+    /// <summary>
+    /// Runs the jobs in the order of their names: Exit comes last
+    /// </summary>
+    public class ByName : ITestCaseOrderer
+    {
+        public IEnumerable<TTestCase> OrderTestCases<TTestCase>(IEnumerable<TTestCase> testCases) where TTestCase : ITestCase
+        {
+            return testCases.OrderBy(TestCase => TestCase.TestMethod.Method.Name);
+        }
+    }
+
+    [TestCaseOrderer("CANLibrary.Tests.ByName", "CANLibrary.Tests")]
+    public class SensorTests : IClassFixture<BusFixture>
+    {
+        static uint[] IDs(Queue Messages, object MessagesLock)
+        {
+            lock (MessagesLock)
+            {
+                return Messages.Cast<TPCANDATA>().Select(Message => Message.CANMsg.ID).ToArray();
+            }
+        }
+
+        static void UseTable(string ProductType)
+        {
+            CANCommunication.SensorType.ProductType = ProductType;
+            CANCommunication.SensorType.SoftwareNumber = "Version 5.3";
+            CANCommunication.CreateNewArray();
+            CANCommunication.UpdateArrayTask();
+        }
+
+        [Fact]
+        public void Job01_ReceivedFramesAreSortedIntoTheirQueues()
+        {
+            Assert.True(CANCommunication.InitComplete);
+            CANCommunication.NetworkManagement(NMTCommand.ResetNode);
+            CANCommunication.NetworkManagement(NMTCommand.StartNode);
+            Thread.Sleep(100);
+            CANCommunication.NetworkManagement(NMTCommand.PreOperational);
+
+            Assert.Contains(0x701u, IDs(CANCommunication.SDOQueue, CANCommunication.SDOQueueLock));
+            Assert.Contains(0x701u, IDs(CANCommunication.WriteMessageQueue, CANCommunication.WriteMessageQueueLock));
+            Assert.All(IDs(CANCommunication.TPDO1Queue, CANCommunication.TPDO1QueueLock), ID => Assert.Equal(0x181u, ID));
+            Assert.All(IDs(CANCommunication.TPDO2Queue, CANCommunication.TPDO2QueueLock), ID => Assert.Equal(0x281u, ID));
+            Assert.NotEmpty(IDs(CANCommunication.TPDO1Queue, CANCommunication.TPDO1QueueLock));
+            Assert.NotEmpty(IDs(CANCommunication.TPDO2Queue, CANCommunication.TPDO2QueueLock));
+        }
+
+        [Fact]
+        public void Job02_OneSensorBecomesCANID()
+        {
+            CANCommunication.GetIDNodes();
+            Assert.Equal(1, CANCommunication.SensorType.CANID);
+        }
+
+        [Fact]
+        public void Job02_SeveralSensorsAskWhichOne()
+        {
+            EventHandler PickSecond = (sender, e) =>
+            {
+                foreach (SelectNode Dialog in Application.OpenForms.OfType<SelectNode>().ToList())
+                {
+                    ((ListBox)Dialog.Controls.Find("NodeList", true)[0]).SelectedIndex = 1;
+                    ((Button)Dialog.Controls.Find("OKButton", true)[0]).PerformClick();
+                }
+            };
+            Environment.SetEnvironmentVariable("PCAN_STANDIN_NODES", "1,2");
+            Application.Idle += PickSecond;
+            try
+            {
+                CANCommunication.GetIDNodes();
+                Assert.Equal(2, CANCommunication.SensorType.CANID);
+            }
+            finally
+            {
+                Application.Idle -= PickSecond;
+                Environment.SetEnvironmentVariable("PCAN_STANDIN_NODES", null);
+                CANCommunication.GetIDNodes();
+            }
+        }
+
+        [Fact]
+        public void Job03_ReadRegisterWritesAndReadsBackByTheTableType()
+        {
+            UseTable("Inclination 1-axis 360°");
+            CANCommunication.ReadRegister("6401", "03", -1234, 'S');
+            CANCommunication.ReadRegister("300A", "00", -5, 'S');
+
+            Assert.Equal((short)-1234, CANCommunication.ReadRegister("6401", "03", null, 'S'));
+            Assert.Equal((sbyte)-5, CANCommunication.ReadRegister("300A", "00", null, 'S'));
+            Assert.Equal("Error Check Hex value", CANCommunication.ReadRegister("1800", "01", "12G4", 'H'));
+        }
+
+        [Fact]
+        public void Job04_ConvertTypeToTextNamesProductAndVersion()
+        {
+            CANCommunication.SensorType.ProductType = null;
+            CANCommunication.ConvertTypeToText();
+            Assert.Equal("Safety Inclination 1-axis 360°", CANCommunication.SensorType.ProductType);
+            Assert.Equal("Version 5.3", CANCommunication.SensorType.SoftwareNumber);
+        }
+
+        [Fact]
+        public void Job05_CreateNewArrayPicksTheTableOfTheProduct()
+        {
+            CANCommunication.SensorType.ProductType = "Safety Inclination 1-axis 360°";
+            CANCommunication.SensorType.SoftwareNumber = "Version 5.3";
+            CANCommunication.CreateNewArray();
+            Assert.Equal(CANArray.CANBaseArraySafety, CANArray.SensorRegister);
+
+            CANCommunication.SensorType.ProductType = "Inclination 1-axis 360°";
+            CANCommunication.CreateNewArray();
+            Assert.Equal(CANArray.CANBaseArrayV5.GetLength(0) + CANArray.CAN360Array.GetLength(0), CANArray.SensorRegister.GetLength(0));
+            Assert.Equal("U16", CANArray.SensorRegister.GetTypeAndLength("1800", "05"));
+            Assert.Equal("U16", CANArray.SensorRegister.GetTypeAndLength("6401", "01"));
+        }
+
+        [Fact]
+        public void Job06_UpdateArrayTaskReadsAllButMeasurements()
+        {
+            UseTable("Inclination 1-axis 360°");
+            Assert.Equal("4000001", CANArray.SensorRegister.ReadRegister("1018", "02"));
+            Assert.Equal("10", CANArray.SensorRegister.ReadRegister("1800", "05"));
+            Assert.Equal("", CANArray.SensorRegister.ReadRegister("6401", "01"));
+        }
+
+        [Fact]
+        public void Job07_UpdateSensorTaskWritesTheTableBack()
+        {
+            UseTable("Safety Inclination 1-axis 360°");
+            CANArray.SensorRegister.WriteRegister("1301", "01", "1");
+            CANArray.SensorRegister.WriteRegister("1301", "02", "120");
+            CANCommunication.UpdateSensorTask();
+
+            Assert.Equal((byte)1, CANCommunication.ReadRegister("1301", "01", null, 'U'));
+            Assert.Equal((ushort)120, CANCommunication.ReadRegister("1301", "02", null, 'U'));
+            Assert.Equal("A5", CANCommunication.ReadRegister("13FE", "00", null, 'H'));
+        }
+
+        [Fact]
+        public void Job08_NetworkManagementStartsAndStopsTheNodes()
+        {
+            CANCommunication.NetworkManagement(NMTCommand.StartNode);
+            Thread.Sleep(50);
+            Assert.NotEmpty(IDs(CANCommunication.TPDO1Queue, CANCommunication.TPDO1QueueLock));
+
+            CANCommunication.NetworkManagement(NMTCommand.StopNode);
+            Thread.Sleep(20);
+            CANCommunication.TPDO1Queue.Clear();
+            Thread.Sleep(50);
+            Assert.Empty(IDs(CANCommunication.TPDO1Queue, CANCommunication.TPDO1QueueLock));
+            Assert.Equal("Error No response", CANCommunication.ReadRegister("1018", "02", null, 'H'));
+            CANCommunication.NetworkManagement(NMTCommand.PreOperational);
+        }
+
+        [Fact]
+        public void Job09_ZeroClearsTheAxisAndReportsDone()
+        {
+            UseTable("Inclination 1-axis 360°");
+            CANCommunication.ReadRegister("6401", "01", 12345, 'U');
+            CANCommunication.ReadRegister("6401", "02", 500, 'U');
+
+            Assert.False(CANCommunication.Zero(0));
+            Assert.Equal((ushort)0, CANCommunication.ReadRegister("6401", "01", null, 'U'));
+            Assert.Equal((ushort)500, CANCommunication.ReadRegister("6401", "02", null, 'U'));
+        }
+
+        [Fact]
+        public void Job10_GetMeasurementAveragesTheTPDOs()
+        {
+            UseTable("Inclination 1-axis 360°");
+            CANCommunication.ReadRegister("6401", "01", 35000, 'U');
+            CANCommunication.ReadRegister("6401", "02", 1000, 'U');
+            CANCommunication.ReadRegister("6401", "03", -500, 'S');
+            CANCommunication.ReadRegister("6401", "04", 200, 'S');
+            CANCommunication.NetworkManagement(NMTCommand.StartNode);
+
+            Assert.Equal(new double[] { -1000, 1000 }, CANCommunication.GetMeasurement("TPDO1", false, true));
+            Assert.Equal(new double[] { 35000, 37000 }, CANCommunication.GetMeasurement("TPDO1", false, false));
+            Assert.Equal(new double[] { -500, 200 }, CANCommunication.GetMeasurement("TPDO2", true, true));
+            Assert.Equal(new double[] { 65036, 200 }, CANCommunication.GetMeasurement("TPDO2", false, true));
+            CANCommunication.NetworkManagement(NMTCommand.PreOperational);
+        }
+
+        [Fact]
+        public void Job11_WriteEEPROMWritesPointAndNegatedDeviation()
+        {
+            CANCommunication.WriteEEPROM(3, 100);
+            Assert.Equal("FF9C03", CANCommunication.ReadRegister("300B", "00", null, 'H'));
+        }
+
+        [Fact]
+        public void Job12_ExitClosesTheChannel()
+        {
+            object Answer = null;
+            Thread OutputData = new Thread(() => Answer = CANCommunication.ReadRegister("1018", "02", null, 'H')) { Name = "OutputDataThraed" };
+            CANCommunication.Exit();
+            OutputData.Start();
+            OutputData.Join();
+            Assert.Equal("ErrorPCAN_ERROR_ILLOPERATION", Answer);
+        }
+    }
+}
