@@ -67,11 +67,12 @@ namespace Peak.Can.Basic
             if (Message.ID == 0x000)
             {
                 byte Command = Message.DATA[0];
-                if (Command == 0x81 || Command == 0x82)
+                bool Reset = Command == 0x81 || Command == 0x82;   //Reset node or reset communication
+                if (Reset)
                     PlugNodes();
                 foreach (StandInSensor Node in Nodes.Values.Where(Node => Message.DATA[1] == 0 || Message.DATA[1] == Node.NodeID))
                 {
-                    if (Command == 0x81 || Command == 0x82)
+                    if (Reset)
                     {
                         Node.State = PreOperational;
                         Send(Frame(0x700u + Node.NodeID, new byte[8], 8));   //Bootup
