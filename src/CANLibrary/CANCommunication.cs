@@ -967,6 +967,7 @@ namespace CANLibrary
                 if (Response == "FF" || Response == "FE" || Response == "FD")
                 {
                     MessageBox.Show("Zero failed\nCode:" + Response);
+                    return true;
                 }
                 Thread.Sleep(1);
             }
@@ -1009,6 +1010,7 @@ namespace CANLibrary
 
             while (true)
             {
+                gotMessage = false;
                 //Look for TPDO (But not all of them)
                 if (TPDO == "TPDO1")
                 {

@@ -168,7 +168,7 @@ namespace CANLibrary
             {"3010","00","","(S16)Offset X-axis after zero adjustment" },
             {"3011","00","","(S16)Offset Y-axis after zero adjustment" },
             {"3012","00","","(U16)Zero adjustment range limit X-axis"},
-            {"3012","00","","(U16)Zero adjustment range limit Y-axis"}
+            {"3013","00","","(U16)Zero adjustment range limit Y-axis"}
         };
       
         public static string[,] CANBaseArraySafety = {

@@ -1,7 +1,7 @@
 // Stand-in for the inclination sensors on the CAN bus, hardware that these machines lack: one simulated
 // CANopen node per ID in the environment variable PCAN_STANDIN_NODES (IDs separated by commas; unset:
 // node 1; empty: no sensor), read again at each NMT reset. Each node answers NMT and expedited SDO from
-// its object dictionary, zeroes an axis on 300F and, while operational, sends TPDO1 and TPDO2.
+// its object dictionary, zeroes an axis on 300F within its range limit and, while operational, sends TPDO1 and TPDO2.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -113,10 +113,13 @@ namespace Peak.Can.Basic
                 for (int k = 0; k < Size; k++)
                     Value |= (uint)Data[4 + k] << (8 * k);
                 Objects[Key] = (Size, Value);
-                if (Key == 0x300F00 && (Value == 1 || Value == 2))   //Zero axis 1 or 2, then report done
+                if (Key == 0x300F00 && (Value == 1 || Value == 2))   //Zero axis 1 or 2, then report done, or FF beyond its range limit (3012, 3013)
                 {
-                    Objects[0x640100 + Value] = (Read(0x640100 + Value).Size, 0);
-                    Objects[Key] = (Size, 0);
+                    uint Limit = Read(0x301100 + 0x100 * Value).Value;
+                    bool Beyond = Limit != 0 && Read(0x640100 + Value).Value > Limit;
+                    if (!Beyond)
+                        Objects[0x640100 + Value] = (Read(0x640100 + Value).Size, 0);
+                    Objects[Key] = (Size, Beyond ? 0xFFu : 0);
                 }
                 Answer[0] = 0x60;
             }

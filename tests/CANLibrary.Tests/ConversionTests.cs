@@ -28,6 +28,12 @@ namespace CANLibrary.Tests
             Assert.Equal("", Table.ReadRegister("3014", "00"));
         }
 
+        [Fact]
+        public void AccelerationTableFindsTheRangeLimitOfEachAxis()
+        {
+            Assert.Equal("U16", CANArray.CANAccelArray.GetTypeAndLength("3013", "00"));
+        }
+
         [Theory]
         [InlineData((byte)0xAB, "AB000000")]
         [InlineData((sbyte)-5, "FB000000")]

@@ -45,6 +45,32 @@ namespace CANLibrary.Tests
             }
         }
 
+        /// <summary>
+        /// Runs the job on this thread, closes each message box it shows and counts them
+        /// </summary>
+        static int MessageBoxes(Action Job)
+        {
+            HashSet<Form> Shown = new HashSet<Form>();
+            EventHandler CloseBoxes = (sender, e) =>
+            {
+                foreach (Form Box in Application.OpenForms.Cast<Form>().Where(Form => Form.GetType().Name == "MessageBoxForm").ToList())
+                {
+                    Shown.Add(Box);
+                    Box.Close();
+                }
+            };
+            Application.Idle += CloseBoxes;
+            try
+            {
+                Job();
+            }
+            finally
+            {
+                Application.Idle -= CloseBoxes;
+            }
+            return Shown.Count;
+        }
+
         static void UseTable(string ProductType)
         {
             CANCommunication.SensorType.ProductType = ProductType;
@@ -187,6 +213,15 @@ namespace CANLibrary.Tests
             Assert.False(CANCommunication.Zero(0));
             Assert.Equal((ushort)0, CANCommunication.ReadRegister("6401", "01", null, 'U'));
             Assert.Equal((ushort)500, CANCommunication.ReadRegister("6401", "02", null, 'U'));
+
+            //Beyond its range limit the sensor answers a failure code: one message box and failed
+            CANCommunication.ReadRegister("3012", "00", 100, 'U');
+            CANCommunication.ReadRegister("6401", "01", 12345, 'U');
+            bool Failed = false;
+            Assert.Equal(1, MessageBoxes(() => Failed = CANCommunication.Zero(0)));
+            Assert.True(Failed);
+            Assert.Equal((ushort)12345, CANCommunication.ReadRegister("6401", "01", null, 'U'));
+            CANCommunication.ReadRegister("3012", "00", 0, 'U');
         }
 
         [Fact]
@@ -204,6 +239,18 @@ namespace CANLibrary.Tests
             Assert.Equal(new double[] { -500, 200 }, CANCommunication.GetMeasurement("TPDO2", true, true));
             Assert.Equal(new double[] { 65036, 200 }, CANCommunication.GetMeasurement("TPDO2", false, true));
             CANCommunication.NetworkManagement(NMTCommand.PreOperational);
+
+            //The stream pauses after its first message: a timeout, not that message counted again
+            CANCommunication.ReadRegister("1800", "05", 3000, 'U');
+            CANArray.SensorRegister.WriteRegister("1800", "05", "100");
+            double[] Paused = null;
+            using (new System.Threading.Timer(State => CANCommunication.NetworkManagement(NMTCommand.StartNode), null, 200, Timeout.Infinite))
+            {
+                Assert.Equal(1, MessageBoxes(() => Paused = CANCommunication.GetMeasurement("TPDO1", false, true)));
+            }
+            Assert.Equal(new double[] { 0, 0 }, Paused);
+            CANCommunication.NetworkManagement(NMTCommand.PreOperational);
+            CANCommunication.ReadRegister("1800", "05", 10, 'U');
         }
 
         [Fact]
