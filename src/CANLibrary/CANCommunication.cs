@@ -1164,39 +1164,39 @@ namespace CANLibrary
             byte BytePointNumber = Convert.ToByte(PointNumber);
 
             object FeedbackData = "Error"; //Default value...
-            TPCANDATA HeartInputMessage = new TPCANDATA();
+            TPCANDATA OutputMessage = new TPCANDATA();
 
             lock (ReadLock)
             {
-                HeartInputMessage.CANMsg = new TPCANMsg();
-                HeartInputMessage.CANMsg.DATA = new Byte[8];
-                HeartInputMessage.CANMsg.ID = SensorType.CANID + 0x0600u;
-                HeartInputMessage.CANMsg.LEN = 8;
-                HeartInputMessage.CANMsg.MSGTYPE = TPCANMessageType.PCAN_MESSAGE_STANDARD;
+                OutputMessage.CANMsg = new TPCANMsg();
+                OutputMessage.CANMsg.DATA = new Byte[8];
+                OutputMessage.CANMsg.ID = SensorType.CANID + 0x0600u;
+                OutputMessage.CANMsg.LEN = 8;
+                OutputMessage.CANMsg.MSGTYPE = TPCANMessageType.PCAN_MESSAGE_STANDARD;
                 //-- Expedited write
-                HeartInputMessage.CANMsg.DATA[0] = 0x23;
+                OutputMessage.CANMsg.DATA[0] = 0x23;
 
                 //-- 3 data bytes, register 300B subindex 0
-                HeartInputMessage.CANMsg.DATA[0] |= 0x04;
-                HeartInputMessage.CANMsg.DATA[1] = 0x0B;
-                HeartInputMessage.CANMsg.DATA[2] = 0x30;
-                HeartInputMessage.CANMsg.DATA[3] = 0x00;
+                OutputMessage.CANMsg.DATA[0] |= 0x04;
+                OutputMessage.CANMsg.DATA[1] = 0x0B;
+                OutputMessage.CANMsg.DATA[2] = 0x30;
+                OutputMessage.CANMsg.DATA[3] = 0x00;
 
                 // Write EEPROM Data
-                HeartInputMessage.CANMsg.DATA[4] = BytePointNumber;
-                HeartInputMessage.CANMsg.DATA[5] = Convert.ToByte((IntDeviation & 0xFF));
-                HeartInputMessage.CANMsg.DATA[6] = Convert.ToByte((IntDeviation & 0xFF00) >> 8);
-                HeartInputMessage.CANMsg.DATA[7] = 0; //If it is a 32 bit, just send up to the 16-bit and set the rest to 0
+                OutputMessage.CANMsg.DATA[4] = BytePointNumber;
+                OutputMessage.CANMsg.DATA[5] = Convert.ToByte((IntDeviation & 0xFF));
+                OutputMessage.CANMsg.DATA[6] = Convert.ToByte((IntDeviation & 0xFF00) >> 8);
+                OutputMessage.CANMsg.DATA[7] = 0; //If it is a 32 bit, just send up to the 16-bit and set the rest to 0
 
                 lock (SDOQueueLock)
                 {
-                    SDOQueue.Enqueue(HeartInputMessage);
+                    SDOQueue.Enqueue(OutputMessage);
                     System.Threading.Monitor.PulseAll(SDOQueueLock);
                 }
 
                 WriteMessageQueue.Clear();
 
-                TPCANStatus stsResult = PCANBasic.Write(CANSettings.Default.PCANInterface, ref HeartInputMessage.CANMsg);
+                TPCANStatus stsResult = PCANBasic.Write(CANSettings.Default.PCANInterface, ref OutputMessage.CANMsg);
                 if (stsResult != TPCANStatus.PCAN_ERROR_OK)
                 {
 
@@ -1230,7 +1230,7 @@ namespace CANLibrary
                     {
                         if (TempMessage.CANMsg.ID >= 0x580 & TempMessage.CANMsg.ID < 0x600)
                         {
-                            FeedbackData = CharToData(TempMessage.CANMsg.DATA, HeartInputMessage.CANMsg.DATA, 'H');
+                            FeedbackData = CharToData(TempMessage.CANMsg.DATA, OutputMessage.CANMsg.DATA, 'H');
                             if (FeedbackData.ToString().Contains("Error")) //Something went wrong
                             {
                                 MessageBox.Show("Error: " + FeedbackData.ToString());
