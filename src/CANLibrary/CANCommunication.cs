@@ -50,7 +50,7 @@ namespace CANLibrary
                 TPCANStatus CANResult = TPCANStatus.PCAN_ERROR_HWINUSE;
                 try
                 {
-                    CANResult = PCANBasic.Initialize(CANSettings.Default.PCANInterface, SensorType.BaudrateType, TPCANType.PCAN_TYPE_ISA, (0x0004), (UInt16)0x0003);
+                    CANResult = PCANBasic.Initialize(CANSettings.Default.PCANInterface, SensorType.BaudrateType, TPCANType.PCAN_TYPE_ISA, 0x0004, 0x0003);
                 }
                 catch (Exception ex)
                 {
@@ -555,15 +555,11 @@ namespace CANLibrary
             object FeedbackData = "Error"; //Default return value *ERROR*...
             if (DataOut[1] != DataIn[1] | DataOut[2] != DataIn[2])       //Index check: first part of incoming CAN messages shall be the same as we are reading
             {
-                string ReturnString = "Error Wrong index";
-                FeedbackData = ReturnString;
-                return ReturnString;
+                return "Error Wrong index";
             }
             else if (DataOut[3] != DataIn[3])   //Subindex check
             {
-                string ReturnString = "Error Wrong subindex";
-                FeedbackData = ReturnString;
-                return ReturnString;
+                return "Error Wrong subindex";
             }
             else //All OK
             {
@@ -617,16 +613,15 @@ namespace CANLibrary
                     case 0x03: //Signed or Unsigned 8 bit
                         if (FeedbackType == 'U')
                         {
-                            FeedbackData = (byte)(DataOut[4]);
+                            FeedbackData = DataOut[4];
                         }
                         else if (FeedbackType == 'S')
                         {
-                            byte TempData = (byte)(DataOut[4]);
-                            FeedbackData = (sbyte)TempData;
+                            FeedbackData = (sbyte)DataOut[4];
                         }
                         else if (FeedbackType == 'H')
                         {
-                            FeedbackData = ((byte)DataOut[4]).ToString("X");
+                            FeedbackData = DataOut[4].ToString("X");
                         }
                         break;
                 }
@@ -900,7 +895,7 @@ namespace CANLibrary
             {
                 ReadRegister("63FE", "00", "A5", 'H');    //Flush the new preset value
                 Thread.Sleep(10);
-                object PresetFeedback = ReadRegister("63FE", "00", null, 'H');    //Flush the new preset value
+                ReadRegister("63FE", "00", null, 'H');    //Flush the new preset value
                 ReadRegister("13FE", "00", "A5", 'H');          //End writing preset by removing the A5
             }
         }
@@ -1054,26 +1049,26 @@ namespace CANLibrary
                             //Axis 1
                             if (TempMessage.CANMsg.DATA[1] < 0x80) //Lower than 8000 == Positive Number
                             {
-                                TempArray[LoopCounter - CANSettings.Default.SampleNumberStable, 0] = (double)((TempMessage.CANMsg.DATA[1] * 0x100) + TempMessage.CANMsg.DATA[0]); //Number
+                                TempArray[LoopCounter - CANSettings.Default.SampleNumberStable, 0] = (TempMessage.CANMsg.DATA[1] * 0x100) + TempMessage.CANMsg.DATA[0]; //Number
                             }
                             else
                             {
-                                TempArray[LoopCounter - CANSettings.Default.SampleNumberStable, 0] = -(double)(0x10000 - ((TempMessage.CANMsg.DATA[1] * 0x100) + TempMessage.CANMsg.DATA[0]));
+                                TempArray[LoopCounter - CANSettings.Default.SampleNumberStable, 0] = -(0x10000 - ((TempMessage.CANMsg.DATA[1] * 0x100) + TempMessage.CANMsg.DATA[0]));
                             }
                             //Axis 2
                             if (TempMessage.CANMsg.DATA[3] < 0x80) //Lower than 8000 == Positive Number
                             {
-                                TempArray[LoopCounter - CANSettings.Default.SampleNumberStable, 1] = (double)((TempMessage.CANMsg.DATA[3] * 0x100) + TempMessage.CANMsg.DATA[2]); //Number
+                                TempArray[LoopCounter - CANSettings.Default.SampleNumberStable, 1] = (TempMessage.CANMsg.DATA[3] * 0x100) + TempMessage.CANMsg.DATA[2]; //Number
                             }
                             else
                             {
-                                TempArray[LoopCounter - CANSettings.Default.SampleNumberStable, 1] = -(double)(0x10000 - ((TempMessage.CANMsg.DATA[3] * 0x100) + TempMessage.CANMsg.DATA[2]));
+                                TempArray[LoopCounter - CANSettings.Default.SampleNumberStable, 1] = -(0x10000 - ((TempMessage.CANMsg.DATA[3] * 0x100) + TempMessage.CANMsg.DATA[2]));
                             }
                         }
                         else
                         {
-                            TempArray[LoopCounter - CANSettings.Default.SampleNumberStable, 0] = (double)((TempMessage.CANMsg.DATA[1] * 0x100) + TempMessage.CANMsg.DATA[0]); //Number 
-                            TempArray[LoopCounter - CANSettings.Default.SampleNumberStable, 1] = (double)((TempMessage.CANMsg.DATA[3] * 0x100) + TempMessage.CANMsg.DATA[2]); //Number 
+                            TempArray[LoopCounter - CANSettings.Default.SampleNumberStable, 0] = (TempMessage.CANMsg.DATA[1] * 0x100) + TempMessage.CANMsg.DATA[0]; //Number 
+                            TempArray[LoopCounter - CANSettings.Default.SampleNumberStable, 1] = (TempMessage.CANMsg.DATA[3] * 0x100) + TempMessage.CANMsg.DATA[2]; //Number 
                         }
 
                         //Check if one of the sensors has passed 0* 
