@@ -24,17 +24,17 @@ namespace CANLibrary.Tests
     }
 
     /// <summary>
-    /// Runs the jobs in the order of their names: Exit comes last
+    /// Runs the tests in the order they are written: Exit comes last
     /// </summary>
-    public class ByName : ITestCaseOrderer
+    public class InWrittenOrder : ITestCaseOrderer
     {
         public IEnumerable<TTestCase> OrderTestCases<TTestCase>(IEnumerable<TTestCase> testCases) where TTestCase : ITestCase
         {
-            return testCases.OrderBy(TestCase => TestCase.TestMethod.Method.Name);
+            return testCases.OrderBy(TestCase => ((IReflectionMethodInfo)TestCase.TestMethod.Method).MethodInfo.MetadataToken);
         }
     }
 
-    [TestCaseOrderer("CANLibrary.Tests.ByName", "CANLibrary.Tests")]
+    [TestCaseOrderer("CANLibrary.Tests.InWrittenOrder", "CANLibrary.Tests")]
     public class SensorTests : IClassFixture<BusFixture>
     {
         static uint[] IDs(Queue Messages, object MessagesLock)
@@ -46,9 +46,9 @@ namespace CANLibrary.Tests
         }
 
         /// <summary>
-        /// Runs the job on this thread, closes each message box it shows and counts them
+        /// Runs the call on this thread, closes each message box it shows and counts them
         /// </summary>
-        static int MessageBoxes(Action Job)
+        static int MessageBoxes(Action Call)
         {
             HashSet<Form> Shown = new HashSet<Form>();
             EventHandler CloseBoxes = (sender, e) =>
@@ -62,7 +62,7 @@ namespace CANLibrary.Tests
             Application.Idle += CloseBoxes;
             try
             {
-                Job();
+                Call();
             }
             finally
             {
@@ -80,7 +80,7 @@ namespace CANLibrary.Tests
         }
 
         [Fact]
-        public void Job01_ReceivedFramesAreSortedIntoTheirQueues()
+        public void InitializeSortsReceivedFramesIntoTheirQueues()
         {
             Assert.True(CANCommunication.InitComplete);
             CANCommunication.NetworkManagement(NMTCommand.ResetNode);
@@ -97,14 +97,14 @@ namespace CANLibrary.Tests
         }
 
         [Fact]
-        public void Job02_OneSensorBecomesCANID()
+        public void GetIDNodesTakesTheOneSensorAsCANID()
         {
             CANCommunication.GetIDNodes();
             Assert.Equal(1, CANCommunication.SensorType.CANID);
         }
 
         [Fact]
-        public void Job02_SeveralSensorsAskWhichOne()
+        public void GetIDNodesAsksWhichOfSeveralSensors()
         {
             EventHandler PickSecond = (sender, e) =>
             {
@@ -130,7 +130,7 @@ namespace CANLibrary.Tests
         }
 
         [Fact]
-        public void Job03_ReadRegisterWritesAndReadsBackByTheTableType()
+        public void ReadRegisterWritesAndReadsBackByTheTableType()
         {
             UseTable("Inclination 1-axis 360°");
             CANCommunication.ReadRegister("6401", "03", -1234, 'S');
@@ -142,7 +142,7 @@ namespace CANLibrary.Tests
         }
 
         [Fact]
-        public void Job04_ConvertTypeToTextNamesProductAndVersion()
+        public void ConvertTypeToTextNamesProductAndVersion()
         {
             CANCommunication.SensorType.ProductType = null;
             CANCommunication.ConvertTypeToText();
@@ -151,7 +151,7 @@ namespace CANLibrary.Tests
         }
 
         [Fact]
-        public void Job05_CreateNewArrayPicksTheTableOfTheProduct()
+        public void CreateNewArrayPicksTheTableOfTheProduct()
         {
             CANCommunication.SensorType.ProductType = "Safety Inclination 1-axis 360°";
             CANCommunication.SensorType.SoftwareNumber = "Version 5.3";
@@ -166,7 +166,7 @@ namespace CANLibrary.Tests
         }
 
         [Fact]
-        public void Job06_UpdateArrayTaskReadsAllButMeasurements()
+        public void UpdateArrayTaskReadsAllButMeasurements()
         {
             UseTable("Inclination 1-axis 360°");
             Assert.Equal("4000001", CANArray.SensorRegister.ReadRegister("1018", "02"));
@@ -175,7 +175,7 @@ namespace CANLibrary.Tests
         }
 
         [Fact]
-        public void Job07_UpdateSensorTaskWritesTheTableBack()
+        public void UpdateSensorTaskWritesTheTableBack()
         {
             UseTable("Safety Inclination 1-axis 360°");
             CANArray.SensorRegister.WriteRegister("1301", "01", "1");
@@ -188,7 +188,7 @@ namespace CANLibrary.Tests
         }
 
         [Fact]
-        public void Job08_NetworkManagementStartsAndStopsTheNodes()
+        public void NetworkManagementStartsAndStopsTheNodes()
         {
             CANCommunication.NetworkManagement(NMTCommand.StartNode);
             Thread.Sleep(50);
@@ -204,7 +204,7 @@ namespace CANLibrary.Tests
         }
 
         [Fact]
-        public void Job09_ZeroClearsTheAxisAndReportsDone()
+        public void ZeroClearsTheAxisAndReportsDone()
         {
             UseTable("Inclination 1-axis 360°");
             CANCommunication.ReadRegister("6401", "01", 12345, 'U');
@@ -225,7 +225,7 @@ namespace CANLibrary.Tests
         }
 
         [Fact]
-        public void Job10_GetMeasurementAveragesTheTPDOs()
+        public void GetMeasurementAveragesTheTPDOs()
         {
             UseTable("Inclination 1-axis 360°");
             CANCommunication.ReadRegister("6401", "01", 35000, 'U');
@@ -254,14 +254,14 @@ namespace CANLibrary.Tests
         }
 
         [Fact]
-        public void Job11_WriteEEPROMWritesPointAndNegatedDeviation()
+        public void WriteEEPROMWritesPointAndNegatedDeviation()
         {
             CANCommunication.WriteEEPROM(3, 100);
             Assert.Equal("FF9C03", CANCommunication.ReadRegister("300B", "00", null, 'H'));
         }
 
         [Fact]
-        public void Job12_ExitClosesTheChannel()
+        public void ExitClosesTheChannel()
         {
             object Answer = null;
             Thread OutputData = new Thread(() => Answer = CANCommunication.ReadRegister("1018", "02", null, 'H')) { Name = "OutputDataThraed" };
